@@ -1,0 +1,7 @@
+/// <summary>
+/// Holds the assembly version string as a compile-time constant.
+/// </summary>
+internal static class AssemblyConstants
+{
+    public const string Version = "1.2.2024.10150";
+}
