@@ -1,3 +1,5 @@
+[assembly: System.Reflection.AssemblyVersion(AssemblyConstants.Version)]
+
 /// <summary>
 /// Holds the assembly version string as a compile-time constant.
 /// </summary>

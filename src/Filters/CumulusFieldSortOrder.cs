@@ -16,8 +16,9 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Filters
 
         public CumulusFieldSortOrder(CumulusField field, SortOrder order = SortOrder.Ascending)
         {
-            // A field without a GUID is rejected because the rendered term is built from it.
-            if(field == null || string.IsNullOrWhiteSpace(field.Guid))
+            // A field without a GUID (Guid.Empty) is rejected because the rendered term is built
+            // from it.
+            if(field == null || field.Guid == Guid.Empty)
                 throw new ArgumentNullException("field", "No field specified");
 
             this.Field = field;
