@@ -1,0 +1,1 @@
+<%@ Application Inherits="BrivoTra.Episerver.AdaptiveImages.Cumulus.Site.Global" Language="C#" %>
