@@ -295,9 +295,6 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
                 return new CumulusImageMetaData[0];
 
             var eventArgs = new CumulusSearchEventArgs();
-            // This first raise carries no results yet; the second raise, after mapping, carries
-            // them.
-            OnSearchCompleted(eventArgs);
 
             // Limits hits to one category path; e.g. "Images:Logos" yields <category GUID> ==
             // "Images:Logos". A blank path leaves the query empty.
@@ -527,13 +524,13 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
                 {
                     // Every wanted keyword is assigned by path, including ones already attached,
                     // e.g. path=$Keywords:B&path=$Keywords:C.
-                    var keywordPaths = string.Join("&", metadata.Keywords.Select(keyword => "path=$Keywords:" + keyword));
+                    var keywordPaths = string.Join("&", metadata.Keywords.Select(keyword => "path=$Keywords:" + Uri.EscapeDataString(keyword)));
                     await HttpClient.PostAsync($"metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?{keywordPaths}", null);
                 }
 
                 // The option's category path is assigned last, whether or not the keywords
                 // changed.
-                await HttpClient.PostAsync($"metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?path={metadata.Option.CategoryPath}", null);
+                await HttpClient.PostAsync($"metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?path={Uri.EscapeDataString(metadata.Option.CategoryPath)}", null);
 
                 // The ID to return is taken from the reread record and checked below, like a newly
                 // created one.
@@ -673,14 +670,14 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
                 if (settings.Keywords?.Any() == true)
                 {
                     // All keywords are attached in one call as repeated path=$Keywords:<keyword>
-                    // parameters.
-                    var keywordPaths = string.Join("&", settings.Keywords.Select(keyword => "path=$Keywords:" + keyword));
+                    // parameters, each keyword escaped for the query.
+                    var keywordPaths = string.Join("&", settings.Keywords.Select(keyword => "path=$Keywords:" + Uri.EscapeDataString(keyword)));
                     await HttpClient.PostAsync($"metadata/assigntocategories/{Uri.EscapeUriString(settings.Catalog)}/{result.Id}?{keywordPaths}", null);
                 }
 
                 // The category path from settings.Option is assigned after the keywords, so Option
                 // must be set.
-                await HttpClient.PostAsync($"metadata/assigntocategories/{Uri.EscapeUriString(settings.Catalog)}/{result.Id}?path={settings.Option.CategoryPath}", null);
+                await HttpClient.PostAsync($"metadata/assigntocategories/{Uri.EscapeUriString(settings.Catalog)}/{result.Id}?path={Uri.EscapeDataString(settings.Option.CategoryPath ?? "")}", null);
 
             }
             catch (Exception ex)

@@ -278,15 +278,15 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
             // These checks run before the try block, so their failures reach the caller as
             // ArgumentException without wrapping.
             if (string.IsNullOrWhiteSpace(metadata.Id))
-                throw new ArgumentException("Id", "Missing image identifier");
+                throw new ArgumentException("Missing image identifier", "Id");
             if (string.IsNullOrWhiteSpace(metadata.Provider))
-                throw new ArgumentException("Provider", "Invalid image provider");
+                throw new ArgumentException("Invalid image provider", "Provider");
 
             // Only the last option is inspected; if it is not a CumulusProviderOption the call
             // fails even when an earlier option is one.
             CumulusProviderOption option = options?.LastOrDefault() as CumulusProviderOption;
             if (option == null)
-                throw new ArgumentException("options", "Invalid provider option(s)");
+                throw new ArgumentException("Invalid provider option(s)", "options");
 
             // Any failure inside this block is rethrown as CumulusException with the original as
             // inner exception. That includes a non-numeric id, a failed save or a failed re-read.

@@ -4,6 +4,7 @@
  */
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Mvc;
@@ -78,6 +79,8 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Tests
         {
             var provider = Register("site");
             var id = CatalogServerFixture.Upload(provider, "Beach").Id;
+            Register("refused", "wrong");
+            await Assert.ThrowsAsync<HttpRequestException>(() => new CumulusController().Thumbnail("refused", provider.Settings.Catalog, id));
 
             var thumbnail = Assert.IsType<FileStreamResult>(await _controller.Thumbnail("site", provider.Settings.Catalog, id, 20));
             var bytes = new MemoryStream();

@@ -3,6 +3,7 @@
  * add-on joins it, and the error paths that they rest on.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 using BrivoTra.Episerver.AdaptiveImages.Cumulus.Filters;
@@ -37,9 +38,21 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Tests
             option.SearchResultPageSize = 1;
             option.SearchSortOrder = new CumulusFieldSortOrder(RecordName, CumulusFieldSortOrder.SortOrder.Descending);
             option.SearchFilters.Add(new CumulusFieldFilter(Description, "sand", CumulusFieldFilter.FilterCondition.Contains));
+            var raised = new List<int>();
+            EventHandler<CumulusSearchEventArgs> completed = (sender, e) => raised.Add(e.SearchResult.Count);
 
-            var hit = Assert.Single(provider.Search("beach", new[] { option }, 2));
+            CumulusClient.SearchCompleted += completed;
+            IImageProviderAsset hit;
+            try
+            {
+                hit = Assert.Single(provider.Search("beach", new[] { option }, 2));
+            }
+            finally
+            {
+                CumulusClient.SearchCompleted -= completed;
+            }
 
+            Assert.Equal(new[] { 1 }, raised);
             Assert.Equal("Beach 1", hit.Name);
             Assert.Equal("dam", hit.Provider);
             Assert.Equal(new[] { "summer" }, hit.Keywords);
@@ -73,6 +86,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Tests
             Assert.Equal("BrivoTra", asset.Copyright);
             Assert.Equal(new[] { "summer", "sea" }, asset.Keywords.OrderByDescending(k => k));
             Assert.Equal($"/CumulusImageProvider/Thumbnail/dam/{provider.Settings.Catalog.Replace(" ", "%20")}/{asset.Id}/150", asset.Thumbnail);
+            Assert.Equal(new[] { "C++ & C#" }, CatalogServerFixture.Upload(provider, "Beach", null, "C++ & C#").Keywords);
         }
 
         [Fact]
@@ -97,14 +111,14 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Tests
             var asset = CatalogServerFixture.Upload(provider, "Beach", "sand", "summer", "sea");
             asset.Name = "Shore";
             asset.Description = "rock";
-            asset.Keywords = new[] { "sea", "winter" };
+            asset.Keywords = new[] { "sea", "winter", "rock & roll" };
 
             var updated = provider.Update(asset, provider.Options);
 
             Assert.Equal(asset.Id, updated.Id);
             Assert.Equal("Shore", updated.Name);
             Assert.Equal("rock", updated.Description);
-            Assert.Equal(new[] { "sea", "winter" }, updated.Keywords.OrderBy(k => k));
+            Assert.Equal(new[] { "rock & roll", "sea", "winter" }, updated.Keywords.OrderBy(k => k));
         }
 
         [Fact]

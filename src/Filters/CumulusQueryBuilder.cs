@@ -59,7 +59,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Filters
                 return valueAsString;
             // Only the date is kept, so any time of day is dropped.
             if (value is DateTime)
-                return ((DateTime)value).ToString("yyyy-MM-dd");
+                return ((DateTime)value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (value is bool)
                 return ((bool)value) == false ? "false" : "true";
             if (value is int)

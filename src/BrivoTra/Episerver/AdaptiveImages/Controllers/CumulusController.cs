@@ -1,7 +1,7 @@
 /*
  * Serves two GET endpoints for signed-in editors and administrators, both built on a Cumulus image
- * provider that ImageProviderFactory resolves by name. Thumbnail caches the provider's client and
- * a URL builder in static fields on first use. It then builds the thumbnail URL and streams the
+ * provider that ImageProviderFactory resolves by name. Thumbnail keeps the named provider's client
+ * and a URL builder in fields for the request. It then builds the thumbnail URL and streams the
  * remote response through to the browser. The validation endpoint resolves the provider again on
  * each call and runs a search with its first option. It returns every outcome, including a caught
  * exception and its inner chain, as a plain-text message.
@@ -21,11 +21,11 @@ namespace BrivoTra.Episerver.AdaptiveImages.Controllers
     public class CumulusController : Controller
     {
         /// <summary>
-        /// These are static, so all requests share them. Once they are set, a call naming a
-        /// different provider still uses the first resolved provider's client and settings.
+        /// A controller serves one request, so each call uses the client and settings of the
+        /// provider that it names.
         /// </summary>
-        private static CumulusClient _client;
-        private static CumulusUrlBuilder _urlBuilder;
+        private CumulusClient _client;
+        private CumulusUrlBuilder _urlBuilder;
 
         private void EnsureInitialized(string imageProviderName)
         {
@@ -126,6 +126,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Controllers
             // EnsureSuccessStatusCode.
             if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
+                response.Dispose();
                 return HttpNotFound();
             }
 
