@@ -68,18 +68,18 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
         /// </summary>
         private static readonly NameValueCollection _defaultAdditionalFields = new NameValueCollection
         {
-            { "Categories", "{af4b2e0c-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "Width", "{05f6f3f0-833a-45a0-ade4-8e48542f37ef}" },
-            { "Height", "{a89e881e-df7a-4c7c-9bf7-840bf3df707e}" },
-            { "Copyright", "{af4b2e2c-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "Description", "{af4b2e34-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "AssetName", "{af4b2e69-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "RecordName", "{af4b2e00-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "FileSize", "{b2a84783-86a0-4360-af0a-dcbc2a5a3d8e}" },
-            { "FileFormat", "{af4b2e0d-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "LastModified", "{af4b2e06-5f6a-11d2-8f20-0000c0e166dc}" },
-            { "Rating", "{1e29ca59-4022-43f3-9448-539a3da4097c}" },
-            { "Notes", "{af4b2e0b-5f6a-11d2-8f20-0000c0e166dc}" }
+            { "Categories", CATEGORY_FIELD_ID },
+            { "Width", WIDTH_FIELD_ID },
+            { "Height", HEIGHT_FIELD_ID },
+            { "Copyright", COPYRIGHT_FIELD_ID },
+            { "Description", DESCRIPTION_FIELD_ID },
+            { "AssetName", ASSET_NAME_FIELD_ID },
+            { "RecordName", RECORD_NAME_FIELD_ID },
+            { "FileSize", FILESIZE_FIELD_ID },
+            { "FileFormat", FILE_FORMAT_FIELD_ID },
+            { "LastModified", LAST_MODIFIED_FIELD_ID },
+            { "Rating", RATING_FIELD_ID },
+            { "Notes", NOTES_FIELD_ID }
         };
 
         private readonly string _cumulusUsername;
