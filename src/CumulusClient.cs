@@ -525,12 +525,12 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
                     // Every wanted keyword is assigned by path, including ones already attached,
                     // e.g. path=$Keywords:B&path=$Keywords:C.
                     var keywordPaths = string.Join("&", metadata.Keywords.Select(keyword => "path=$Keywords:" + Uri.EscapeDataString(keyword)));
-                    await HttpClient.PostAsync($"metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?{keywordPaths}", null);
+                    await HttpClient.PostAsync("metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?{keywordPaths}", null);
                 }
 
                 // The option's category path is assigned last, whether or not the keywords
                 // changed.
-                await HttpClient.PostAsync($"metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?path={Uri.EscapeDataString(metadata.Option.CategoryPath)}", null);
+                await HttpClient.PostAsync("metadata/assigntocategories/" + Uri.EscapeUriString(metadata.Catalog) + $"/{modifiedAssetId}?path={Uri.EscapeDataString(metadata.Option.CategoryPath)}", null);
 
                 // The ID to return is taken from the reread record and checked below, like a newly
                 // created one.
@@ -689,8 +689,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
 
             // Rereads the new asset so the caller gets the service's stored metadata with Keywords
             // split out.
-            var newAsset = await GetMetaData(settings.Catalog, result.Id);
-            return newAsset;
+            return await GetMetaData(settings.Catalog, result.Id);
         }
 
         /// <summary>

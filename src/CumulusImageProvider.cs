@@ -70,9 +70,8 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
                                                        "Either header or username/password must be specified.");
             }
 
-            Uri proxyUri;
             if (!string.IsNullOrWhiteSpace(settings.ProxyUrl) &&
-                !Uri.TryCreate(settings.ProxyUrl, UriKind.Absolute, out proxyUri))
+                !Uri.TryCreate(settings.ProxyUrl, UriKind.Absolute, out _))
             {
                 throw new ConfigurationErrorsException("A proxy URL was specified, but it does not appear to be " +
                                                        "a valid absolute URI.");

@@ -40,7 +40,6 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
             this.Capabilities = capabilities;
             this.Id = string.IsNullOrWhiteSpace(id) ? Guid.NewGuid().ToString() : id;
             this.SearchResultPageSize = searchResultPageSize;
-            this._displayName = displayName;
         }
 
         public string CategoryPath { get; set; }

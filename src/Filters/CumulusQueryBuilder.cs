@@ -61,7 +61,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus.Filters
             if (value is DateTime)
                 return ((DateTime)value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (value is bool)
-                return ((bool)value) == false ? "false" : "true";
+                return (bool)value ? "true" : "false";
             if (value is int)
                 return ((int)value).ToString(CultureInfo.InvariantCulture);
             if (value is long)
