@@ -131,11 +131,11 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
             _cumulusAuthenticationHeader = credentials.Item3;
 
             //Prepare client
-            var httpClient = CreateHttpClient();
+            var clientAndProxy = CreateHttpClient();
             // The proxy is kept so UploadImage can hand it to FormUpload, which does not use
             // HttpClient.
-            HttpClient = httpClient.Item1;
-            _proxy = httpClient.Item2;
+            HttpClient = clientAndProxy.Item1;
+            _proxy = clientAndProxy.Item2;
             // The "Basic " prefix is stripped because the scheme is passed separately. UploadImage
             // later reads this header back as the full "Basic <token>" string.
             HttpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", _cumulusAuthenticationHeader.Replace("Basic ", string.Empty));

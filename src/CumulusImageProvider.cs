@@ -221,11 +221,11 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
         {
             // Options of other types are ignored. When several Cumulus options remain the last one
             // wins, and having none throws.
-            var currentOption = options?.OfType<CumulusProviderOption>();
-            if (currentOption == null || !currentOption.Any())
+            var cumulusOptions = options?.OfType<CumulusProviderOption>();
+            if (cumulusOptions == null || !cumulusOptions.Any())
                 throw new CumulusException("No provider option specified for search");
 
-            var option = currentOption.Last();
+            var option = cumulusOptions.Last();
 
             // Converts the one-based page number to zero-based, treating null, zero and negative
             // pages as the first page. With page 3 and a page size of 20, the page becomes 2 and
