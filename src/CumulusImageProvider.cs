@@ -293,7 +293,7 @@ namespace BrivoTra.Episerver.AdaptiveImages.Cumulus
             {
                 long numericalId;
                 if (!long.TryParse(metadata.Id, out numericalId))
-                    throw new ArgumentException("Id", "Invalid image identifier");
+                    throw new ArgumentException("Invalid image identifier", "Id");
 
                 var uploadSettings = new CumulusImageUploadSettings
                 {
